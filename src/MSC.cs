@@ -851,7 +851,7 @@ namespace HWModules {
             CopyCommand(CmdBake);
             AddComma();
             AddField(_bakeDuration);
-            // Nothing is written to the port here.
+            WriteOutBuffer();
             _expectedResponse = ResponseCmd.Bake;
         }
 

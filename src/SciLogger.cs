@@ -190,7 +190,7 @@ namespace HWModules
 
 
 /********************************/
-      private static bool logFileOpen
+      internal static bool logFileOpen
       { 
         get { 
           if (logFile == null) return false;
