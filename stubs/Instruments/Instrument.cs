@@ -95,7 +95,7 @@ namespace Instruments
     }
 
     /// <summary>
-    /// An instrument whose commands end with a line end: each line, without it, goes to Answer.
+    /// An instrument whose commands end with a line end: each line, without its CRs, goes to Answer.
     /// </summary>
     public abstract class LineInstrument : Instrument
     {
@@ -111,7 +111,7 @@ namespace Instruments
             if (end < 0) return;
             pending.Remove(0, end + 1);
             foreach (string line in all.Substring(0, end).Split('\n'))
-                Answer(line.TrimEnd('\r'));
+                Answer(line.Trim('\r'));
         }
 
         protected abstract void Answer(string command);

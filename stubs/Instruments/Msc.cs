@@ -2,6 +2,7 @@
 // sensors. A command has no terminator: it is what the firmware writes in one go. Each reply line
 // ends with CR LF; the firmware's "ACK\n" is taken without a reply.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -42,7 +43,10 @@ namespace Instruments
 
         public int AcksReceived { get; private set; }
 
-        public string LastCommand { get; private set; }
+        /// <summary>
+        /// Every command received, in order, but the firmware's ACKs.
+        /// </summary>
+        public readonly ConcurrentQueue<string> Received = new ConcurrentQueue<string>();
 
         private uint Clock
         {
@@ -58,7 +62,7 @@ namespace Instruments
                 text = text.Substring(end + 1);
             }
             if (text.Length == 0) return;
-            LastCommand = text;
+            Received.Enqueue(text);
             if (!Silent) Answer(text);
         }
 
