@@ -45,22 +45,26 @@ namespace SWModules
 
         private void dataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            byte[] bytes = new byte[port.BytesToRead];
-            int count = port.Read(bytes, 0, bytes.Length);
-            for (int i = 0; i < count; i++)
+            // The events may overlap, so each reads and splits its bytes in turn.
+            lock (received)
             {
-                if (bytes[i] == endByte)
+                byte[] bytes = new byte[port.BytesToRead];
+                int count = port.Read(bytes, 0, bytes.Length);
+                for (int i = 0; i < count; i++)
                 {
-                    QRecord record = new QRecord();
-                    record.byteArray = received.ToArray();
-                    record.Update();
-                    received.Clear();
-                    MessageQueue.Instance.Enqueue(record, handler);
+                    if (bytes[i] == endByte)
+                    {
+                        QRecord record = new QRecord();
+                        record.byteArray = received.ToArray();
+                        record.Update();
+                        received.Clear();
+                        MessageQueue.Instance.Enqueue(record, handler);
+                    }
+                    else if (useSTX && bytes[i] == STX)
+                        received.Clear();
+                    else
+                        received.Add(bytes[i]);
                 }
-                else if (useSTX && bytes[i] == STX)
-                    received.Clear();
-                else
-                    received.Add(bytes[i]);
             }
         }
     }

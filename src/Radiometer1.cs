@@ -1,3 +1,4 @@
+using System;
 using System.IO.Ports;
 using System.Text;
 using SWModules;
@@ -40,7 +41,7 @@ namespace HWModules
             if (Utils.getField(qRecord.byteArray, 0x2c, 4, ref field) == 0)
                 return;
             byte[] line = qRecord.byteArray;
-            if (line[line.Length - 1] == 0x0D) System.Array.Resize(ref line, line.Length - 1);
+            if (line[line.Length - 1] == 0x0D) Array.Resize(ref line, line.Length - 1);
             SciLogger.postSample(SciLogger.Instruments.Radiometer, line);
         }
     }

@@ -70,6 +70,8 @@ namespace FirmwareTests
             string printed = Float.Printed(() => Assert.Equal(1, Float.Run(msc.SequenceDownloadErrors)));
             Assert.Contains(",BAKE,bad value", printed);
             Assert.Equal("SE", flt.Msc.Received.Last());
+            // The EOF leaves the last wait open until its timeout; let it end before the next test.
+            Wait(msc.DummyReq);
         }
 
         [Fact]
