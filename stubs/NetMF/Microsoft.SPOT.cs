@@ -47,15 +47,7 @@ namespace Microsoft.SPOT.Hardware
 
         public OutputPort(Cpu.Pin pin, bool initialState)
         {
-            Pin = pin;
             level = initialState;
-        }
-
-        public Cpu.Pin Pin { get; private set; }
-
-        public bool Read()
-        {
-            return level;
         }
 
         public void Write(bool state)
