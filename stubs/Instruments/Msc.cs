@@ -17,7 +17,6 @@ namespace Instruments
         /// </summary>
         private const int sampleMilliseconds = 300;
         private static readonly CultureInfo invariant = CultureInfo.InvariantCulture;
-        private static readonly DateTime epoch = new DateTime(1970, 1, 1);
 
         private readonly Dictionary<string, string[]> held = new Dictionary<string, string[]>
         {
