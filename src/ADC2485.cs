@@ -37,9 +37,9 @@ namespace HWModules
 
                 Thread.Sleep(200);
 
-                // A return of zero means no bytes were transferred.
+                // A return of zero means no bytes were transferred, and -1 that the transaction threw.
                 xActionReturn = Execute(xActions2485, 1000);
-                if (xActionReturn == 0)
+                if (xActionReturn <= 0)
                 {
                     EngrLogger.writeToColumns(EngrLogger.ColumnNums.comment, "Error executing 2485 Transaction = " + xActionReturn.ToString());
                     return int.MaxValue;

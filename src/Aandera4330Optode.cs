@@ -196,8 +196,9 @@ namespace HWModules
             {
                 if (msgLength > expectedResponseLength)
                 {
-                    for (int i = 0; i < msgLength - expectedResponseLength; i++)
+                    for (int i = 0; i < msgLength - expectedResponseLength && !gotResponse; i++)
                     {
+                        gotResponse = true;
                         for (int j = 0; j < expectedResponseLength; j++)
                         {
                             if (qRecord.byteArray[i + j] == expectedResponse[j]) { continue; }
@@ -205,7 +206,6 @@ namespace HWModules
                             break;
                         }
                     }
-                    gotResponse = true;
                 }
             }
 

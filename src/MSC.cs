@@ -134,7 +134,7 @@ namespace HWModules {
         
         public MSC(string id, string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits, int readTimeout, int writeTimeout,
             bool useSTX, byte inSTX) {
-            // Incoming records are delivered to ProcessMessage on the UART's thread.
+            // Incoming records are delivered to ProcessMessage by MessageQueue.processQ, on the polling thread.
             _port = new NativeUART(id, ProcessMessage, portName, baudRate, parity, dataBits, stopBits, readTimeout, writeTimeout, useSTX, inSTX, 10);
             _port.Open();
             _port.DiscardInBuffer();
@@ -409,7 +409,7 @@ namespace HWModules {
             switch (code) {
                 case ResponseCode.Ack: {
                     // Ignore commands sent from POISED.
-                    if (bytes[8] == (byte) '?') return false;
+                    if (bytes[9] == (byte) '?') return false;
 
                     if (Utils.getField(bytes, (byte) ',', 2, ref _parseBuff) > 0) {
                         // The echoed mode must equal the mode that was sent, or no ACK is
@@ -464,7 +464,7 @@ namespace HWModules {
             switch (code) {
                 case ResponseCode.Ack: {
                     // Ignore commands sent from POISED.
-                    if (bytes[11] == (byte) '?') return false;
+                    if (bytes[12] == (byte) '?') return false;
 
                     if (Utils.getField(bytes, (byte) ',', 2, ref _parseBuff) > 0) {
                         if (!(_spectraWlBegin == Int16.Parse(UtfString(_parseBuff)))) return false;
@@ -488,7 +488,7 @@ namespace HWModules {
             switch (code) {
                 case ResponseCode.Ack: {
                     // Ignore commands sent from POISED.
-                    if (bytes[7] == (byte) '?') return false;
+                    if (bytes[8] == (byte) '?') return false;
 
                     if (Utils.getField(bytes, (byte) ',', 2, ref _parseBuff) > 0) {
                         if (!(_fitWlBegin == Int16.Parse(UtfString(_parseBuff)))) return false;
@@ -512,7 +512,7 @@ namespace HWModules {
             switch (code) {
                 case ResponseCode.Ack: {
                     // Ignore commands sent from POISED.
-                    if (bytes[7] == (byte) '?') return false;
+                    if (bytes[8] == (byte) '?') return false;
 
                     if (Utils.getField(bytes, (byte) ',', 2, ref _parseBuff) > 0) {
                         if (!(_lastSentCtdPosixTime == uint.Parse(UtfString(_parseBuff)))) return false;
@@ -549,7 +549,7 @@ namespace HWModules {
             switch (code) {
                 case ResponseCode.Ack: {
                     // Ignore commands sent from POISED.
-                    if (bytes[7] == (byte) '?') return false;
+                    if (bytes[8] == (byte) '?') return false;
 
                     if (Utils.getField(bytes, (byte) ',', 2, ref _parseBuff) > 0) {
                         uint bytesConvert = uint.Parse(UtfString(_parseBuff));
@@ -1229,6 +1229,8 @@ namespace HWModules {
 					}
 					if (_lastResponse == ResponseCode.Eof) {
 						// No More Errors
+						// EOF does not match the expected reply, so the wait ends here.
+						_wfrState = WfrState.Undetermined;
 						_dlSequence = -1;
 						return 1;
 					}

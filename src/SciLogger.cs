@@ -264,7 +264,7 @@ namespace HWModules
       public static void appendToMsgHeader (StringBuilder newLine)
       {
         // Each line gets the "$ " comment prefix. Nothing reaches the file until writeMsgHeader
-        // runs.
+        // runs, which then clears the lines, so each file holds only its own.
         msgFileHeader.Append ("$ ");
         msgFileHeader.Append (newLine);
         msgFileHeader.Append ("\r\n");
@@ -276,6 +276,7 @@ namespace HWModules
       {
         EngrLogger.writeToColumns ("Writing Header to msg File");
         msgFile.Write (SafeEncoding.UTF8.GetBytes (msgFileHeader.ToString()), 0, msgFileHeader.Length);
+        msgFileHeader.Clear();
         // The column-name row follows the header, so data rows must be written after this call.
         msgFile.Write (colNames, 0, colNames.Length);
         msgFile.Flush();

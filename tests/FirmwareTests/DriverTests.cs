@@ -89,6 +89,39 @@ namespace FirmwareTests
 
             ADC2485 nobody = new ADC2485(new I2CDevice.Configuration(0x25, 100), 2);
             Assert.Equal(int.MaxValue, nobody.readValue());
+
+            // A transaction that throws leaves the last reading in the shared buffer.
+            new BrokenDevice(0x26);
+            ADC2485 broken = new ADC2485(new I2CDevice.Configuration(0x26, 100), 3);
+            Assert.Equal(int.MaxValue, broken.readValue());
+        }
+
+        private class BrokenDevice : I2CBusDevice
+        {
+            public BrokenDevice(ushort address) : base(address) { }
+
+            public override void Write(byte[] buffer) { }
+
+            public override void Read(byte[] buffer) { throw new System.IO.IOException("bus error"); }
+        }
+
+        [Fact]
+        public void OptodeWaitEndsOnlyOnTheExpectedReply()
+        {
+            Aandera4330Optode.waitingForResponse = true;
+            try
+            {
+                foreach (string expected in new[] { "#Save", "Enable Sleep" })
+                {
+                    Aandera4330Optode.gotResponse = false;
+                    Aandera4330Optode.expectedResponseLength = expected.Length;
+                    System.Text.Encoding.ASCII.GetBytes(expected).CopyTo(Aandera4330Optode.expectedResponse, 0);
+                    Optode1.Instance.getAll();
+                    Float.Settle();
+                    Assert.Equal(expected == "Enable Sleep", Aandera4330Optode.gotResponse);
+                }
+            }
+            finally { Aandera4330Optode.waitingForResponse = false; }
         }
     }
 }

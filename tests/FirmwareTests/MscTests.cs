@@ -70,8 +70,18 @@ namespace FirmwareTests
             string printed = Float.Printed(() => Assert.Equal(1, Float.Run(msc.SequenceDownloadErrors)));
             Assert.Contains(",BAKE,bad value", printed);
             Assert.Equal("SE", flt.Msc.Received.Last());
-            // The EOF leaves the last wait open until its timeout; let it end before the next test.
-            Wait(msc.DummyReq);
+            // The EOF ends the wait, so the next command goes out at once.
+            Assert.Equal(WfrState.Done, Wait(msc.ReqMscConfig, 1));
+        }
+
+        [Fact]
+        public void QueryEchoesAreIgnored()
+        {
+            int acks = flt.Msc.AcksReceived;
+            foreach (string echo in new[] { "ACK,RTC,?", "ACK,CTD,?", "ACK,FIT,?", "ACK,SPECTRA,?", "ACK,MODE,?" })
+                flt.Msc.Send(echo);
+            Float.Settle();
+            Assert.Equal(acks, flt.Msc.AcksReceived);
         }
 
         [Fact]

@@ -67,6 +67,10 @@ namespace FirmwareTests
             }
             Assert.Contains("Lon Lat numSats gpsFixTime TTFF:\t-120.967", printed);
             Assert.Contains("footer row", printed);
+
+            Float.NewMsgFile("next");
+            SciLogger.closeMsgFile();
+            Assert.DoesNotContain("Float 0042", File.ReadAllText(Float.MsgFileName));
         }
 
         [Fact]
