@@ -275,7 +275,7 @@ namespace HWModules
       public static void writeMsgHeader()
       {
         EngrLogger.writeToColumns ("Writing Header to msg File");
-        msgFile.Write (SafeEncoding.UTF8.GetBytes (msgFileHeader.ToString()), 0, msgFileHeader.Length);
+        msgFile.Write (Encoding.UTF8.GetBytes (msgFileHeader.ToString()), 0, msgFileHeader.Length);
         msgFileHeader.Clear();
         // The column-name row follows the header, so data rows must be written after this call.
         msgFile.Write (colNames, 0, colNames.Length);
@@ -289,12 +289,12 @@ namespace HWModules
         sbTemp.Clear();
         // The bytes go into cpData unchanged. Only the logged copy has its tabs turned into
         // commas.
-        sbTemp.Append (SafeEncoding.GetChars (inBytes));
+        sbTemp.Append (Encoding.UTF8.GetChars (inBytes));
         cpData.Append (sbTemp);
 
         sbTemp.Clear();
         sbTemp.Append ("Appending CP Data: ");
-        sbTemp.Append (SafeEncoding.GetChars (inBytes));
+        sbTemp.Append (Encoding.UTF8.GetChars (inBytes));
         EngrLogger.writeToColumns (sbTemp.Replace ('\t', ','));
       }
 

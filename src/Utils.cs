@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace SWModules
 {
@@ -51,16 +50,6 @@ namespace SWModules
         public static uint SecondsSinceEpoch
         {
             get { return dateTimeToPosixTime(DateTime.Now); }
-        }
-    }
-
-    public static class SafeEncoding
-    {
-        public static readonly Encoding UTF8 = Encoding.UTF8;
-
-        public static char[] GetChars(byte[] bytes)
-        {
-            return UTF8.GetChars(bytes);
         }
     }
 }
