@@ -1071,7 +1071,7 @@ namespace HWModules {
 
 				switch (_sampleSequence) {
 					case 0: {
-						_remainingAttempts = 10;
+						_remainingAttempts = MaxAttempts;
 						_sampleSequence = 2;
 						goto case 2;
 					}
@@ -1138,7 +1138,7 @@ namespace HWModules {
                 case 0: {
                     _initSequence++;
 					// The retry count is reset for the second Wake in state 6.
-					_remainingAttempts = 10;
+					_remainingAttempts = MaxAttempts;
                     goto case 1;
 				}
                 case 1: {
@@ -1146,7 +1146,7 @@ namespace HWModules {
                     return CheckStateAndTryAgain(wfrState, ref _initSequence, ref _remainingAttempts);
                 }	
                 case 2: {
-					_remainingAttempts = 10;
+					_remainingAttempts = MaxAttempts;
                     WfrState wfrState = WaitForResponse(SetRTC, _wfLongTimeout);
                     return CheckStateAndAdvance(wfrState, ref _initSequence);
                 }
@@ -1205,7 +1205,7 @@ namespace HWModules {
             }
             switch (_dlSequence) {
                 case 0: {
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     _dlSequence++;
                     goto case 1;
                 }
@@ -1270,7 +1270,7 @@ namespace HWModules {
             }
             switch (_ctdSequence) {
                 case 0: {
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     _ctdSequence++;
                     goto case 1;
                 }
@@ -1300,7 +1300,7 @@ namespace HWModules {
             }
             switch (_spectraSequence) {
                 case 0: {
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     _spectraSequence++;
                     goto case 1;
                 }
@@ -1331,7 +1331,7 @@ namespace HWModules {
 			
             switch (_fitSequence) {
                 case 0: {
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     _fitSequence++;
                     goto case 1;
                 }
