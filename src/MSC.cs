@@ -295,55 +295,55 @@ namespace HWModules {
             }
         }
 
-        private bool ProcessResponse(byte[] p, ResponseCode code, ResponseCmd command) {
+        private bool ProcessResponse(byte[] bytes, ResponseCode code, ResponseCmd command) {
             switch (command) {
                 case ResponseCmd.ErrorCounter: {
-                    return ProcessErrorCounterResponse(p, code);
+                    return ProcessErrorCounterResponse(bytes, code);
                 }
                 case ResponseCmd.PowerCounter: {
-                    return ProcessPowerCounterResponse(p, code);
+                    return ProcessPowerCounterResponse(bytes, code);
                 }
                 case ResponseCmd.SampleCounter: {
-                    return ProcessSampleCounterResponse(p, code);
+                    return ProcessSampleCounterResponse(bytes, code);
                 }
                 case ResponseCmd.TimeOfLastSample: {
-                    return ProcessTimeOfLastSampleCollection(p, code);
+                    return ProcessTimeOfLastSampleCollection(bytes, code);
                 }
                 case ResponseCmd.MscSensorConfig: {
-                    return ProcessMscSensorConfiguration(p, code);
+                    return ProcessMscSensorConfiguration(bytes, code);
                 }
                 case ResponseCmd.TakeSample: {
-                    return ProcessTakeSample(p, code);
+                    return ProcessTakeSample(bytes, code);
                 }
                 case ResponseCmd.TakeSampleDat: {
-                    return ProcessTakeSampleDat(p, code);
+                    return ProcessTakeSampleDat(bytes, code);
                 }
                 case ResponseCmd.SendLast: {
-                    return ProcessSendLast(p, code);
+                    return ProcessSendLast(bytes, code);
                 }
                 case ResponseCmd.SendLastData: {
-                    return ProcessSendLastData(p, code);
+                    return ProcessSendLastData(bytes, code);
                 }
                 case ResponseCmd.Rtc: {
-                    return ProcessRtc(p, code);
+                    return ProcessRtc(bytes, code);
                 }
                 case ResponseCmd.Ctd: {
-                    return ProcessCtd(p, code);
+                    return ProcessCtd(bytes, code);
                 }
                 case ResponseCmd.Fit: {
-                    return ProcessFit(p, code);
+                    return ProcessFit(bytes, code);
                 }
                 case ResponseCmd.Spectra: {
-                    return ProcessSpectra(p, code);
+                    return ProcessSpectra(bytes, code);
                 }
                 case ResponseCmd.Bake: {
-                    return ProcessBake(p, code);
+                    return ProcessBake(bytes, code);
                 }
                 case ResponseCmd.SendError: {
-                    return ProcessSendError(p, code);
+                    return ProcessSendError(bytes, code);
                 }
                 case ResponseCmd.Mode: {
-                    return ProcessMode(p, code);
+                    return ProcessMode(bytes, code);
                 }
                 default: {
                     return false;
@@ -374,10 +374,8 @@ namespace HWModules {
         /// ACK.
         /// </summary>
         private bool ProcessSendLastData(byte[] bytes, ResponseCode code) {
-            int fb;
             EngrLogger.writeToColumns("[MSC] Data: " + UtfString(bytes));
-            fb = Utils.getField(bytes, comma, 1, ref _fieldBytes);
-            if (fb == 0) return false;
+            if (Utils.getField(bytes, comma, 1, ref _fieldBytes) == 0) return false;
             // Determine which instrumemnt returned the sample
             if (_fieldBytes[0] == 'p' && _fieldBytes[1] == 'H') { 
                 if (Utils.getField(bytes, comma, 14, ref _fieldBytes) != 0) {
@@ -552,10 +550,9 @@ namespace HWModules {
                     if (bytes[8] == (byte) '?') return false;
 
                     if (Utils.getField(bytes, (byte) ',', 2, ref _parseBuff) > 0) {
-                        uint bytesConvert = uint.Parse(UtfString(_parseBuff));
                         // The echo must equal the time captured in SetRTC. A later ReqRTC reply
                         // will not match, because the clock has moved on.
-                        if (bytesConvert == _rtcPosixTime) return true;
+                        if (uint.Parse(UtfString(_parseBuff)) == _rtcPosixTime) return true;
                     }
                     return false;
                 }
@@ -1407,8 +1404,7 @@ namespace HWModules {
                     return 0;
                 }
                 case WfrState.Done: {
-                    bool b = (_lastResponse == ResponseCode.Ack);
-                    if (b) {
+                    if (_lastResponse == ResponseCode.Ack) {
                         sequence++;
                         return 0;
                     }
