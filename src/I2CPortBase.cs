@@ -179,13 +179,9 @@ namespace HWModules
         /// </summary>
         private void ChangeOtherPorts(bool enable)
         {
-            FlPorts tempPort;
             for (int i = 1; i <= 6; i++)
             {
-
-                tempPort = _flPorts & (FlPorts)(1 << i);
-
-                if ((int)tempPort == 0 || SlotNumber == i)
+                if ((_flPorts & (FlPorts)(1 << i)) == 0 || SlotNumber == i)
                     continue;
 
                 if (enable)

@@ -330,7 +330,7 @@ namespace HWModules
 /********************************/
       private static bool shouldPost (Instruments instr)
       {
-        return ((((uint) instr) & ((uint) instrumentsToSample)) > (uint) 0) && !posted (instr);
+        return ((((uint) instr) & ((uint) instrumentsToSample)) > 0) && !posted (instr);
       }
 
 
