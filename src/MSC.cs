@@ -113,7 +113,7 @@ namespace HWModules {
         private uint _rtcPosixTime;
         private uint _sampleCount;
         private uint _sampleLastTime;
-        private int _pHandN3ModeNum = -1;
+        private int _pHandNO3Sequence = -1;
         private SensorConfig _sensorConfig;
         private short _spectraWlBegin;
         private short _spectraWlEnd;
@@ -972,8 +972,8 @@ namespace HWModules {
         #region Sequencing
 
         public void startPHandNO3SampleSequence() {
-            if (_pHandN3ModeNum < 0) {
-                _pHandN3ModeNum = 0;
+            if (_pHandNO3Sequence < 0) {
+                _pHandNO3Sequence = 0;
                 EngrLogger.writeToColumns("Staring PH and NO3 sample sequence");
             }
         }
@@ -984,12 +984,12 @@ namespace HWModules {
         /// </summary>
         public int SequencePHandNO3Samples() {
             try {
-                if (_pHandN3ModeNum < 0) return -1;
+                if (_pHandNO3Sequence < 0) return -1;
                 int rslCtdCode;
-                switch (_pHandN3ModeNum) {
+                switch (_pHandNO3Sequence) {
                     case 0: {
                         EngrLogger.writeToColumns("[MSC] Starting ISUS sample");
-                        _pHandN3ModeNum++;
+                        _pHandNO3Sequence++;
                         goto case 1;
                     }
                     case 1: {
@@ -998,7 +998,7 @@ namespace HWModules {
                            return rslCtdCode;
                         }
                         if (rslCtdCode == 1) {
-                            _pHandN3ModeNum++;
+                            _pHandNO3Sequence++;
                         }
                         else {
                             goto default;
@@ -1009,7 +1009,7 @@ namespace HWModules {
                         int rslISUS = SequenceSample(SampleMode.ISUS);
                         if (rslISUS == 0) return rslISUS;
                         if (rslISUS == 1) {
-                            _pHandN3ModeNum++;
+                            _pHandNO3Sequence++;
                         }
                         else {
                             goto default;
@@ -1018,14 +1018,14 @@ namespace HWModules {
                     }
                     case 3: {
                         EngrLogger.writeToColumns("[MSC] Starting pH sample");
-                        _pHandN3ModeNum++;
+                        _pHandNO3Sequence++;
                         goto case 4;
                     }
                     case 4: {
                         var rslDF = SequenceSample(SampleMode.DuraFET);
                         if (rslDF == 0) return rslDF;
                         if (rslDF == 1) {
-                            _pHandN3ModeNum++;
+                            _pHandNO3Sequence++;
                         }
                         else {
                             goto default;
@@ -1034,19 +1034,19 @@ namespace HWModules {
                         goto case 5;
                     }
                     case 5: {
-                        _pHandN3ModeNum = -1;
+                        _pHandNO3Sequence = -1;
                         return 1;
                     }
                     default: {
-                        EngrLogger.writeToColumns("[MSC] ERROR: Failed sample sequence, sequence value: " + _pHandN3ModeNum);
-                        _pHandN3ModeNum = -1;
+                        EngrLogger.writeToColumns("[MSC] ERROR: Failed sample sequence, sequence value: " + _pHandNO3Sequence);
+                        _pHandNO3Sequence = -1;
                         return -1;
                     }
                 } // switch
             }
             catch (Exception e) {
                 _sampleSequence = -1;
-				_pHandN3ModeNum = -1;
+				_pHandNO3Sequence = -1;
                 EngrLogger.writeToColumns("[MSC] SequencePHandN3 critical failure" + e);
                 return -1;
             }
@@ -1118,7 +1118,7 @@ namespace HWModules {
             _dlSequence = -1;
             _fitSequence = -1;
             _sampleSequence = -1;
-            _pHandN3ModeNum = -1;
+            _pHandNO3Sequence = -1;
         }
 
 
